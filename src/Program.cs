@@ -34,7 +34,7 @@ namespace Core
         private static void Main(string[] d)
         {
             _connection.On<Dictionary<string, Core.Events.Args.Internal.Session>>("GetSessionList", () => _mixer.GetSessions());
-            _connection.On<Dictionary<string, Device>>("GetDeviceList", () => _mixer.GetDevices());
+            _connection.On<Dictionary<string, Core.Events.Args.Internal.Device>>("GetDeviceList", () => _mixer.GetDevices());
             _connection.On<Dictionary<DataFlow, string>>("GetDefaultDeviceList", () => _mixer.GetDefaultDevices());
             // .Result blocks this handler until the foreground lookup finishes. An exception from
             // the task surfaces wrapped in an AggregateException.
@@ -45,7 +45,7 @@ namespace Core
             _connection.On<DeviceUpdatedArgs, ResultingChange>("UpdateDevice",
                 change => _mixer.ApplyDeviceChange(change));
             _connection.On<FocusUpdatedArgs, bool>("UpdateFocus",
-                change => _mixer.ApplyFocusChange(change) != null);
+                change => _mixer.ApplyFocusChange(change).Result != null);
             _connection.On<string, bool>("SetDefaultAudioDevice", deviceId => _mixer.SetDefaultAudioDevice(deviceId));
             _connection.On<DefaultAudioDeviceArgs, bool>("CycleDefaultAudioDevice",
                 args => _mixer.CycleDefaultAudioDevice(args.DeviceIds, args.Flow));

@@ -10,6 +10,8 @@ using System.IO;
 using System.Linq;
 using System.Security.AccessControl;
 using System.Timers;
+using SessionCreatedArgs = Core.Events.Args.SessionCreatedArgs;
+using SessionRemovedArgs = Core.Events.Args.SessionRemovedArgs;
 
 namespace Core
 {

@@ -1,0 +1,9 @@
+using System;
+
+namespace Core.Events.Args
+{
+    internal class SessionRemovedArgs : EventArgs
+    {
+        public Session Session { get; set; }
+    }
+}
