@@ -548,9 +548,8 @@ namespace Core
                     VolumeSteps = change.VolumeSteps
                 };
 
-                // ApplyFocusChange is async, so this is a Task and is never null. A focus request
-                // therefore always counts as found, whatever the foreground lookup returns.
-                var resultingChange = ApplyFocusChange(focusChange);
+                // Waits for the focus change; it counts as found only when an app was in focus.
+                var resultingChange = ApplyFocusChange(focusChange).Result;
                 if (!found && resultingChange != null) found = true;
                 // API doesn't particularly support focus volume steps at the moment, so we don't need an update here
             }
