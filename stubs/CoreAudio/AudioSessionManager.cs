@@ -13,13 +13,7 @@ namespace NAudio.CoreAudioApi
 
         public event SessionCreatedDelegate OnSessionCreated;
 
-        public SessionCollection Sessions
-        {
-            get
-            {
-                lock (_sessions) return new SessionCollection(_sessions.ToArray());
-            }
-        }
+        public SessionCollection Sessions => new SessionCollection(ToArray());
 
         internal EndpointSession Find(string identifier)
         {
