@@ -67,6 +67,11 @@ namespace Core
         public void Dispose()
         {
             _deviceEnum.UnregisterEndpointNotificationCallback(this);
+            _devices.ForEach(device =>
+            {
+                device.Dispose();
+                device.RawDevice.Dispose();
+            });
             _deviceEnum.Dispose();
             _hWndCache.Dispose();
             _pidCache.Dispose();
@@ -145,29 +150,32 @@ namespace Core
 
         public Dictionary<string, Events.Args.Internal.Session> GetSessions()
         {
-            return _sessions.Aggregate(new Dictionary<string, Events.Args.Internal.Session>(),
-                (acc, pair) =>
-                {
-                    var currentPaths = _sessions[pair.Key].Aggregate(new List<string>(), (h, session) =>
+            lock (_sessionsLock)
+            {
+                return _sessions.Aggregate(new Dictionary<string, Events.Args.Internal.Session>(),
+                    (acc, pair) =>
                     {
-                        if (!string.IsNullOrEmpty(session.Path) && !h.Contains(session.Path)) h.Add(session.Path);
-                        return h;
+                        var currentPaths = _sessions[pair.Key].Aggregate(new List<string>(), (h, session) =>
+                        {
+                            if (!string.IsNullOrEmpty(session.Path) && !h.Contains(session.Path)) h.Add(session.Path);
+                            return h;
+                        });
+
+                        // Name, volume and mute come from the first session of each id, and paths are
+                        // merged from all of its sessions with duplicates and empties dropped.
+                        var session = pair.Value.First();
+                        acc[pair.Key] = new Events.Args.Internal.Session
+                        {
+                            SessionId = pair.Key,
+                            Name = session.Name,
+                            Paths = currentPaths,
+                            Volume = session.Volume,
+                            Mute = session.Mute
+                        };
+
+                        return acc;
                     });
-
-                    // Name, volume and mute come from the first session of each id, and paths are
-                    // merged from all of its sessions with duplicates and empties dropped.
-                    var session = pair.Value.First();
-                    acc[pair.Key] = new Events.Args.Internal.Session
-                    {
-                        SessionId = pair.Key,
-                        Name = session.Name,
-                        Paths = currentPaths,
-                        Volume = session.Volume,
-                        Mute = session.Mute
-                    };
-
-                    return acc;
-                });
+            }
         }
 
         private void Device_DeviceChanged(object sender, DeviceUpdatedArgs e)
@@ -223,21 +231,25 @@ namespace Core
 
             if (isNew)
             {
-                var args = new Events.Args.Internal.SessionCreatedArgs
+                Events.Args.Internal.SessionCreatedArgs args;
+                lock (_sessionsLock)
                 {
-                    SessionId = session.Id,
-                    Mute = session.Mute,
-                    Name = session.Name,
-                    Paths = _sessions[session.Id].Aggregate(new List<string>(),
-                        (acc, h) =>
-                        {
-                            if (!string.IsNullOrEmpty(h.Path) && !acc.Contains(h.Path)) acc.Add(h.Path);
-                            return acc;
-                        }),
-                    Icon = session.Icon,
-                    Volume = session.Volume,
-                    StoreAppId = session.ApplicationUserModelId
-                };
+                    args = new Events.Args.Internal.SessionCreatedArgs
+                    {
+                        SessionId = session.Id,
+                        Mute = session.Mute,
+                        Name = session.Name,
+                        Paths = _sessions[session.Id].Aggregate(new List<string>(),
+                            (acc, h) =>
+                            {
+                                if (!string.IsNullOrEmpty(h.Path) && !acc.Contains(h.Path)) acc.Add(h.Path);
+                                return acc;
+                            }),
+                        Icon = session.Icon,
+                        Volume = session.Volume,
+                        StoreAppId = session.ApplicationUserModelId
+                    };
+                }
                 SessionCreated?.Invoke(this, args);
             }
         }
@@ -296,12 +308,15 @@ namespace Core
 
             e.IsFocus = !string.IsNullOrEmpty(foregroundSessionId) && foregroundSessionId == e.SessionId;
 
-            e.Paths = sessionsBlock.Aggregate(new List<string>(),
-                (acc, session) =>
-                {
-                    if (!string.IsNullOrEmpty(session.Path) && !acc.Contains(session.Path)) acc.Add(session.Path);
-                    return acc;
-                });
+            lock (_sessionsLock)
+            {
+                e.Paths = sessionsBlock.Aggregate(new List<string>(),
+                    (acc, session) =>
+                    {
+                        if (!string.IsNullOrEmpty(session.Path) && !acc.Contains(session.Path)) acc.Add(session.Path);
+                        return acc;
+                    });
+            }
             SessionMeterUpdated?.Invoke(this, e);
         }
 
@@ -352,18 +367,25 @@ namespace Core
 
         private async void Session_SessionUpdated(object sender, SessionUpdatedArgs e)
         {
-            if (!_sessions.ContainsKey(e.SessionId)) return;
+            lock (_sessionsLock)
+            {
+                if (!_sessions.ContainsKey(e.SessionId)) return;
+            }
             var sessionId = await GetForegroundSessionId();
             if (!string.IsNullOrEmpty(sessionId) && sessionId == e.SessionId) e.IsFocus = true;
 
-            var sessionsBlock = _sessions[e.SessionId];
+            lock (_sessionsLock)
+            {
+                // The last session of the id may have gone while the foreground lookup ran.
+                if (!_sessions.TryGetValue(e.SessionId, out var sessionsBlock)) return;
 
-            e.Paths = sessionsBlock.Aggregate(new List<string>(),
-                (acc, session) =>
-                {
-                    if (!string.IsNullOrEmpty(session.Path) && !acc.Contains(session.Path)) acc.Add(session.Path);
-                    return acc;
-                });
+                e.Paths = sessionsBlock.Aggregate(new List<string>(),
+                    (acc, session) =>
+                    {
+                        if (!string.IsNullOrEmpty(session.Path) && !acc.Contains(session.Path)) acc.Add(session.Path);
+                        return acc;
+                    });
+            }
             SessionUpdated?.Invoke(this, e);
         }
 
@@ -475,7 +497,7 @@ namespace Core
                     };
                     var resultingChange = ApplyDeviceChange(deviceChange);
 
-                    if (!found && resultingChange != null) found = true;
+                    if (!found && (resultingChange.Volume != null || resultingChange.Mute != null)) found = true;
                     //Since the volume device is the first one handled, we need to send the updated volume level back as the change to get
                     //accurate session changes - if this is missed, it results in a race condition where the controller gets clobbered, resulting
                     //in the controller having weird behavior.
@@ -495,11 +517,14 @@ namespace Core
                 // path is added, and ids already listed are skipped so no session is changed
                 // twice.
                 if (change.SessionIds == null) change.SessionIds = new List<string>();
-                foreach (var (key, value) in _sessions)
+                lock (_sessionsLock)
                 {
-                    if (change.SessionIds.Contains(key)) continue;
-                    var match = value.Any(session => change.SessionPaths.Any(x => x == session.Path));
-                    if (match) change.SessionIds.Add(key);
+                    foreach (var (key, value) in _sessions)
+                    {
+                        if (change.SessionIds.Contains(key)) continue;
+                        var match = value.Any(session => change.SessionPaths.Any(x => x == session.Path));
+                        if (match) change.SessionIds.Add(key);
+                    }
                 }
             }
 
@@ -519,7 +544,7 @@ namespace Core
                         };
                         var resultingChange = ApplySessionChange(sessionChange);
 
-                        if (!found && resultingChange != null) found = true;
+                        if (!found && (resultingChange.Volume != null || resultingChange.Mute != null)) found = true;
 
                         //Volume depends on order - if we're sending these messages in before we send out the new volume, then we'll 
                         //unexpectedly revert to the old volume.
@@ -701,9 +726,12 @@ namespace Core
 
             var sessionId = await GetForegroundSessionId();
             if (string.IsNullOrEmpty(sessionId)) return null;
-            // The indexer throws when the foreground id has left the map between the lookup and
-            // this line.
-            var session = _sessions[sessionId].FirstOrDefault();
+            // The foreground id may have left the map since the lookup, and then nothing changes.
+            Session session;
+            lock (_sessionsLock)
+            {
+                session = _sessions.TryGetValue(sessionId, out var sessions) ? sessions.FirstOrDefault() : null;
+            }
             // Ignore system sounds sessions
             if (session == null || session.RawSession.IsSystemSoundsSession) return null;
 
@@ -744,7 +772,12 @@ namespace Core
         public bool CycleDefaultAudioDevice(List<string> deviceIds, DataFlow flow)
         {
             if (deviceIds == null || deviceIds.Count < 1) return false;
-            var defaultDevice = _deviceEnum.GetDefaultAudioEndpoint(flow, Role.Multimedia);
+            MMDevice defaultDevice = null;
+            try
+            {
+                defaultDevice = _deviceEnum.GetDefaultAudioEndpoint(flow, Role.Multimedia);
+            }
+            catch (System.Runtime.InteropServices.COMException) { }
             string nextDeviceId = deviceIds[0];
             if (defaultDevice != null)
             {
@@ -814,7 +847,10 @@ namespace Core
                         }
                         else
                         {
-                            currentSessionId = _sessions.ToList().Find(pair => pair.Value.Any(x => x.ApplicationUserModelId == package.ApplicationUserModelId)).Key;
+                            lock (_sessionsLock)
+                            {
+                                currentSessionId = _sessions.ToList().Find(pair => pair.Value.Any(x => x.ApplicationUserModelId == package.ApplicationUserModelId)).Key;
+                            }
                         }
                     }
 
@@ -825,9 +861,14 @@ namespace Core
                             try
                             {
                                 var processName = System.Diagnostics.Process.GetProcessById(foregroundPid).ProcessName;
-                                var existingSession = _sessions.ToList().Find(pair => pair.Value.Any(x => x.ProcessName == processName));
-                                currentSessionId = existingSession.Key;
+                                lock (_sessionsLock)
+                                {
+                                    var existingSession = _sessions.ToList().Find(pair => pair.Value.Any(x => x.ProcessName == processName));
+                                    currentSessionId = existingSession.Key;
+                                }
                             }
+                            // ArgumentException = the process has exited since its window was found.
+                            catch (ArgumentException) { }
                             catch (InvalidOperationException) { }
                         }
                     }
@@ -838,8 +879,11 @@ namespace Core
                         // An empty title returns null without caching, so the next call searches
                         // again.
                         if (string.IsNullOrEmpty(title)) return null;
-                        var existingSession = _sessions.ToList().Find(pair => pair.Value.Any(x => x.Name == title));
-                        currentSessionId = existingSession.Key;
+                        lock (_sessionsLock)
+                        {
+                            var existingSession = _sessions.ToList().Find(pair => pair.Value.Any(x => x.Name == title));
+                            currentSessionId = existingSession.Key;
+                        }
                     }
 
                     //Align cache with what we know
@@ -868,12 +912,16 @@ namespace Core
             var foregroundSessionId = await GetForegroundSessionId(skipCache);
             if (string.IsNullOrEmpty(foregroundSessionId)) return null;
 
-            return _sessions[foregroundSessionId].Aggregate(new List<string>(),
-                (acc, session) =>
-                {
-                    if (!string.IsNullOrEmpty(session.Path) && !acc.Contains(session.Path)) acc.Add(session.Path);
-                    return acc;
-                });
+            lock (_sessionsLock)
+            {
+                if (!_sessions.TryGetValue(foregroundSessionId, out var sessions)) return null;
+                return sessions.Aggregate(new List<string>(),
+                    (acc, session) =>
+                    {
+                        if (!string.IsNullOrEmpty(session.Path) && !acc.Contains(session.Path)) acc.Add(session.Path);
+                        return acc;
+                    });
+            }
         }
 
         void IMMNotificationClient.OnDeviceStateChanged(string deviceId, DeviceState newState)

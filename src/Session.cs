@@ -282,7 +282,9 @@ namespace Core
         private void SendSessionRemoved()
         {
             if (RemovalRequested) return;
-            RemovalRequested = true;
+            // Only a removal that reaches a handler counts, so the one that Setup sends before
+            // anyone listens does not stop the later one.
+            RemovalRequested = SessionRemoved != null;
 
             var e = new SessionRemovedArgs()
             {

@@ -76,6 +76,12 @@ uint32_t ExtractIconExW(const WCHAR *file, int index, void **large, void **small
     return 0;
 }
 
+/* No icon is ever handed out, so there is none to destroy. */
+int DestroyIcon(void *icon)
+{
+    return icon != NULL;
+}
+
 /* A process handle is its pid, for a process that exists. */
 void *OpenProcess(uint32_t desiredAccess, int inheritHandle, uint32_t processId)
 {

@@ -115,7 +115,25 @@ namespace Core.Tests
 
             Assert.True((bool)core.Request("UpdateFocus", new { volume = 0.5 }));
             Assert.Equal(0.5f, (float)core.Request("GetSessionList")[App]["volume"]);
+
+            // The app's sessions go while the lookup still holds it as the app in focus.
+            var endpoints = Endpoints();
+            ((JArray)endpoints["devices"][0]["sessions"]).RemoveAt(1);
+            ((JArray)endpoints["devices"][1]["sessions"]).RemoveAt(0);
+            core.WriteEndpoints(endpoints);
+            core.WaitFor("BulkUpdate", args => (bool?)args["sessions"][App]?["removed"] == true);
+            Assert.False((bool)core.Request("UpdateFocus", new { volume = 0.5 }));
             app.Kill();
+        }
+
+        [Fact]
+        public void UpdateFocus_WhenTheAppInFocusHasExited_IsFalse()
+        {
+            using var exited = Process.Start("true");
+            exited.WaitForExit();
+            using var core = new CoreProcess(foregroundPid: exited.Id.ToString());
+
+            Assert.False((bool)core.Request("UpdateFocus", new { volume = 0.5 }));
         }
 
         [Fact]

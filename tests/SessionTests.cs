@@ -1,5 +1,9 @@
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using Core.Events.Args.Internal;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static Core.Tests.CoreProcess;
@@ -31,6 +35,39 @@ namespace Core.Tests
             core.WaitFor("BulkUpdate", args => (bool?)args["sessions"][App]?["removed"] == true);
             app.Kill();
         }
+
+        [Fact]
+        public void SessionWhoseProcessIsGone_IsRemovedWithItsDevices()
+        {
+            using var core = new CoreProcess();
+            core.WaitFor("BulkUpdate", args => args["sessions"][App]?["created"] != null);
+
+            // Its two sessions run from a pid that has no process, and both render devices go.
+            var endpoints = Endpoints();
+            endpoints["devices"] = new JArray(endpoints["devices"][2]);
+            core.WriteEndpoints(endpoints);
+            core.WaitFor("BulkUpdate", args => (bool?)args["sessions"][App]?["removed"] == true);
+        }
+
+        [Fact]
+        public void Update_WhoseLastSessionGoesDuringTheForegroundLookup_IsDropped()
+        {
+            using var mixer = new MixerWatcher();
+            var sessions = (Dictionary<string, List<Session>>)Field("_sessions").GetValue(mixer);
+            var lookup = new TaskCompletionSource<string>();
+            Field("_grabbingForeground").SetValue(mixer, lookup.Task);
+            var updated = false;
+            mixer.SessionUpdated += (sender, e) => updated = true;
+
+            sessions["gone"] = new List<Session>();
+            typeof(MixerWatcher).GetMethod("Session_SessionUpdated", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(mixer, new object[] { null, new SessionUpdatedArgs { SessionId = "gone", Volume = 0.5f } });
+            sessions.Remove("gone");
+            lookup.SetResult(null);
+            Assert.False(updated);
+        }
+
+        private static FieldInfo Field(string name) => typeof(MixerWatcher).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic);
 
         [Fact]
         public void Id_IsWhatFollowsTheFirstBar_AndThePathComesFromIt()

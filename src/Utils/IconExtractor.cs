@@ -18,13 +18,21 @@ namespace Core.Utils
             NativeMethods.ExtractIconEx(file, number, out large, out small, 1);
             try
             {
-                Icon icon = Icon.FromHandle(largeIcon ? large : small);
-                Bitmap bmp = icon.ToBitmap();
-                return ConvertBitmapToBase64Png(bmp);
+                using (Icon icon = Icon.FromHandle(largeIcon ? large : small))
+                using (Bitmap bmp = icon.ToBitmap())
+                {
+                    return ConvertBitmapToBase64Png(bmp);
+                }
             }
             catch
             {
                 return null;
+            }
+            finally
+            {
+                // Icon.FromHandle does not take over the handles, so both are destroyed here.
+                NativeMethods.DestroyIcon(large);
+                NativeMethods.DestroyIcon(small);
             }
         }
 

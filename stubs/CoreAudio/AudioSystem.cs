@@ -132,7 +132,7 @@ namespace NAudio.CoreAudioApi
                 var device = _devices.Find(candidate => candidate.ID == id);
                 _devices.Remove(device);
                 foreach (var session in device.AudioSessionManager.ToArray())
-                    announcements.Add(device.AudioSessionManager.Remove(session));
+                    announcements.Add(session.Disconnect());
                 announcements.Add(Announce(client => client.OnDeviceRemoved(id)));
             }
 

@@ -46,6 +46,15 @@ namespace NAudio.CoreAudioApi
             return Announce(client => client.OnStateChanged(AudioSessionState.AudioSessionStateExpired));
         }
 
+        /// <summary>
+        /// What Windows tells the clients of each session of an endpoint that is removed.
+        /// </summary>
+        public Action Disconnect()
+        {
+            State = AudioSessionState.AudioSessionStateExpired;
+            return Announce(client => client.OnSessionDisconnected(AudioSessionDisconnectReason.DisconnectReasonDeviceRemoval));
+        }
+
         private Action Announce(Action<IAudioSessionEventsHandler> call)
         {
             IAudioSessionEventsHandler[] clients;
