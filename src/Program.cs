@@ -31,7 +31,7 @@ namespace Core
 
         private static BulkEventHandler _bulkEventHandler;
 
-        private static void Main(string[] d)
+        private static void Main(string[] args)
         {
             _connection.On<Dictionary<string, Core.Events.Args.Internal.Session>>("GetSessionList", () => _mixer.GetSessions());
             _connection.On<Dictionary<string, Core.Events.Args.Internal.Device>>("GetDeviceList", () => _mixer.GetDevices());
