@@ -104,9 +104,9 @@ namespace Core
             // Applications like Spotify might throw "The operation completed successfully.", doubt that could be anything different honestly
             try
             {
-                float d = RawSession.AudioMeterInformation.MasterPeakValue;
+                float peak = RawSession.AudioMeterInformation.MasterPeakValue;
                 // Zero peaks are not sent, so a silent session produces no meter messages at all.
-                if (d > 0)
+                if (peak > 0)
                     SessionMeterUpdated?.Invoke(this, new SessionMeterArgs()
                     {
                         SessionId = Id, 
@@ -124,9 +124,9 @@ namespace Core
         /// </summary>
         private string GetId()
         {
-            var s = RawSession.GetSessionIdentifier.IndexOf("|", StringComparison.Ordinal);
+            var separatorIndex = RawSession.GetSessionIdentifier.IndexOf("|", StringComparison.Ordinal);
             var length = RawSession.GetSessionIdentifier.Length;
-            return RawSession.GetSessionIdentifier.Substring(s + 1, (length - s - 1));
+            return RawSession.GetSessionIdentifier.Substring(separatorIndex + 1, (length - separatorIndex - 1));
         }
 
         private void GetInfo()
