@@ -7,15 +7,15 @@ namespace Core.Utils
     public static class IconExtractor
     {
         /// <summary>
-        /// Returns a PNG data URI for icon index number in file, or null if the handle cannot be
+        /// Returns a PNG data URI for the icon at iconIndex in file, or null if the handle cannot be
         /// turned into a bitmap.
         /// </summary>
-        public static string ExtractToBase64Png(string file, int number, bool largeIcon)
+        public static string ExtractToBase64Png(string file, int iconIndex, bool largeIcon)
         {
             IntPtr large, small;
             // Asks for one icon; both large and small handles are filled and largeIcon picks which
             // is used.
-            NativeMethods.ExtractIconEx(file, number, out large, out small, 1);
+            NativeMethods.ExtractIconEx(file, iconIndex, out large, out small, 1);
             try
             {
                 using (Icon icon = Icon.FromHandle(largeIcon ? large : small))
