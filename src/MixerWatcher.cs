@@ -155,10 +155,10 @@ namespace Core
                 return _sessions.Aggregate(new Dictionary<string, Events.Args.Internal.Session>(),
                     (acc, pair) =>
                     {
-                        var currentPaths = _sessions[pair.Key].Aggregate(new List<string>(), (h, session) =>
+                        var currentPaths = _sessions[pair.Key].Aggregate(new List<string>(), (paths, session) =>
                         {
-                            if (!string.IsNullOrEmpty(session.Path) && !h.Contains(session.Path)) h.Add(session.Path);
-                            return h;
+                            if (!string.IsNullOrEmpty(session.Path) && !paths.Contains(session.Path)) paths.Add(session.Path);
+                            return paths;
                         });
 
                         // Name, volume and mute come from the first session of each id, and paths are
@@ -240,9 +240,9 @@ namespace Core
                         Mute = session.Mute,
                         Name = session.Name,
                         Paths = _sessions[session.Id].Aggregate(new List<string>(),
-                            (acc, h) =>
+                            (acc, groupedSession) =>
                             {
-                                if (!string.IsNullOrEmpty(h.Path) && !acc.Contains(h.Path)) acc.Add(h.Path);
+                                if (!string.IsNullOrEmpty(groupedSession.Path) && !acc.Contains(groupedSession.Path)) acc.Add(groupedSession.Path);
                                 return acc;
                             }),
                         Icon = session.Icon,
