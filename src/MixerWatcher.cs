@@ -404,8 +404,7 @@ namespace Core
         {
             try
             {
-                var device = new Device(rawDevice);
-                if (device != null) AddDevice(device);
+                AddDevice(new Device(rawDevice));
             }
             catch (System.Runtime.InteropServices.COMException ex)
             {
@@ -417,8 +416,7 @@ namespace Core
         {
             // The Contains check keeps a device that is announced twice from being bootstrapped or
             // reported twice.
-            bool add = !_devices.Contains(device);
-            if (!add) return;
+            if (_devices.Contains(device)) return;
             device.SessionCreated += Device_SessionCreated;
             device.DeviceChanged += Device_DeviceChanged;
             device.DeviceMeterUpdated += Device_DeviceMeterUpdated;

@@ -145,11 +145,10 @@ namespace Core.Utils
             {
                 // The created args object itself is stored, so later updates in this batch merge
                 // into it and it keeps Created = true.
-                var newPayload = e as SessionUpdatedArgs;
-                newPayload.Created = true;
+                e.Created = true;
 
                 if (_payload == null) _payload = new BulkUpdateArgs();
-                _payload.Sessions[e.SessionId] = newPayload;
+                _payload.Sessions[e.SessionId] = e;
                 MentionChange();
             }
         }
@@ -211,11 +210,10 @@ namespace Core.Utils
         {
             lock (_lock)
             {
-                var newPayload = e as DeviceUpdatedArgs;
-                newPayload.Created = true;
+                e.Created = true;
 
                 if (_payload == null) _payload = new BulkUpdateArgs();
-                _payload.Devices[e.DeviceId] = newPayload;
+                _payload.Devices[e.DeviceId] = e;
                 MentionChange();
             }
         }
